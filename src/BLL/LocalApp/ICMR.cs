@@ -28,6 +28,7 @@ namespace BLL.LocalApp
 
         public void load()
         {
+            bwWork.DoWork += bwWork_DoWork;
             Timer t = new Timer();
             t.Interval = Util.GetInt(Util.getApp("SyncInterval"));
             t.Elapsed += time_Elapsed;
@@ -37,13 +38,10 @@ namespace BLL.LocalApp
         }
         private void time_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // A timer tick starts the worker and also calls ProcessICMR on the timer thread
-            // itself, so the IsBusy test does not stop that direct call from overlapping with
-            // another tick.
+            // Starts a new pass only when the previous one has finished.
             if (!bwWork.IsBusy)
             {
                 bwWork.RunWorkerAsync();
-                ProcessICMR();
             }
         }
         private void bwWork_DoWork(object sender, DoWorkEventArgs e)
@@ -64,7 +62,7 @@ namespace BLL.LocalApp
                 // Logs in only when the centre has pending records.
                 if (dt.Rows.Count > 0)
                 {
-                    string url = "https://cvstatus.icmr.gov.in/login.php";
+                    string url = Util.getApp("icmr_url") + "login.php";
                     // |= adds TLS 1.2 to whatever protocols the process already allows, without
                     // removing any.
                     System.Net.ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
@@ -79,7 +77,7 @@ namespace BLL.LocalApp
                     // credentials are posted.
                     IRestResponse responseInitial = clientlogin.Execute(request);
 
-                    clientlogin.BaseUrl = new Uri("https://cvstatus.icmr.gov.in/authentication.php");
+                    clientlogin.BaseUrl = new Uri(Util.getApp("icmr_url") + "authentication.php");
                     request = new RestRequest(Method.POST);
                     request.AddParameter("application/x-www-form-urlencoded", "username=" + drCenter["ICMR_UserID"].ToString() + "&password=" + drCenter["ICMR_Password"].ToString(), ParameterType.RequestBody);
                     IRestResponse response = clientlogin.Execute(request);
@@ -97,7 +95,7 @@ namespace BLL.LocalApp
                             int nSync = -1;
                             try
                             {
-                                clientlogin.BaseUrl = new Uri("https://cvstatus.icmr.gov.in/submit.php");
+                                clientlogin.BaseUrl = new Uri(Util.getApp("icmr_url") + "submit.php");
 
                                 request = new RestRequest(Method.POST);
                                 request.AlwaysMultipartFormData = true;
