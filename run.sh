@@ -22,7 +22,7 @@ mariadb $db < db/schema.sql
 mkdir -p /tmp/backend
 dotnet build stubs -v q
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
-mono stubs/bin/Debug/net48/Stubs.exe 8090 LAB01:lab01pass LAB02: > /tmp/backend/stubs.log 2>&1 &
+mono stubs/bin/Debug/net48/Stubs.exe 8090 LAB01:lab01pass LAB02: 'LAB03:lab&03+pass=%' > /tmp/backend/stubs.log 2>&1 &
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:8025 -c aiosmtpd.handlers.Mailbox /tmp/backend/mail > /tmp/backend/smtp.log 2>&1 &
 for port in 8090 8025; do
     for i in $(seq 100); do (echo > /dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.2; done

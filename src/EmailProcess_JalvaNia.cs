@@ -144,7 +144,10 @@ public class EmailProcess_JalvaNia
             client2.Credentials = new NetworkCredential("SMTP_USERNAME", "SMTP_PASSWORD");
 
 
-            client2.Send(message);
+            using (client)
+            using (message)
+            using (client2)
+                client2.Send(message);
 
             Util_local.exeQuery("update email_record_patient set isSend=1,dtSent=now() where id='" + EscapeSql(ID) + "'");
 

@@ -60,7 +60,7 @@ class Stubs
             foreach (string pair in body.Split('&'))
             {
                 string[] kv = pair.Split(new[] { '=' }, 2);
-                form[Uri.UnescapeDataString(kv[0])] = kv.Length > 1 ? Uri.UnescapeDataString(kv[1]) : "";
+                form[WebUtility.UrlDecode(kv[0])] = kv.Length > 1 ? WebUtility.UrlDecode(kv[1]) : "";
             }
             string user = form.ContainsKey("username") ? form["username"] : "";
             string password;

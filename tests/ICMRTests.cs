@@ -2,7 +2,8 @@ using System.Threading;
 using BLL.LocalApp;
 using Xunit;
 
-// The stand-in portal that run.sh starts knows the accounts LAB01/lab01pass and LAB02 (empty password).
+// The stand-in portal that run.sh starts knows the accounts LAB01/lab01pass, LAB02 (empty password)
+// and LAB03, whose password needs encoding in the login form.
 public class ICMRTests
 {
     static ICMRTests()
@@ -39,8 +40,9 @@ public class ICMRTests
     {
         string centre = Centre("LAB01", "lab01pass");
         int id1 = Record(centre, "Asha Rao"), id2 = Record(centre, "Ravi Kumar");
+        int id3 = Record(Centre("LAB03", "lab&03+pass=%"), "Meera Das");
 
-        Assert.True(Db.WaitFor(() => IsSync(id1) == 1 && IsSync(id2) == 1));
+        Assert.True(Db.WaitFor(() => IsSync(id1) == 1 && IsSync(id2) == 1 && IsSync(id3) == 1));
         Assert.Equal("Record successfully submitted", Response(id1));
         Assert.Equal("Record successfully submitted", Response(id2));
     }

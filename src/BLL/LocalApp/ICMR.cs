@@ -79,7 +79,7 @@ namespace BLL.LocalApp
 
                     clientlogin.BaseUrl = new Uri(Util.getApp("icmr_url") + "authentication.php");
                     request = new RestRequest(Method.POST);
-                    request.AddParameter("application/x-www-form-urlencoded", "username=" + drCenter["ICMR_UserID"].ToString() + "&password=" + drCenter["ICMR_Password"].ToString(), ParameterType.RequestBody);
+                    request.AddParameter("application/x-www-form-urlencoded", "username=" + Uri.EscapeDataString(drCenter["ICMR_UserID"].ToString()) + "&password=" + Uri.EscapeDataString(drCenter["ICMR_Password"].ToString()), ParameterType.RequestBody);
                     IRestResponse response = clientlogin.Execute(request);
                     dl.GeneralLog("Login response:" + response.Content.ToString());
                     // A login counts as successful only when the response contains this marker;
@@ -125,9 +125,9 @@ namespace BLL.LocalApp
                                         }
                                     }
                                 }
-                                nSync = 1;
                                 var responseUrl = clientlogin.Execute(request);
                                 response_data = responseUrl.Content.ToString();
+                                nSync = 1;
                                 // Success is detected only by this text in the response body.
                                 if (!response_data.Contains("Record successfully submitted"))
                                     nSync = -1;
@@ -160,7 +160,7 @@ namespace BLL.LocalApp
 
             clientlogin.BaseUrl = new Uri("https://cvstatus.icmr.gov.in/authentication.php");
             request = new RestRequest(Method.POST);
-            request.AddParameter("application/x-www-form-urlencoded", "username=" + Util.getApp("icmr_username") + "&password=" + Util.getApp("icmr_password"), ParameterType.RequestBody);
+            request.AddParameter("application/x-www-form-urlencoded", "username=" + Uri.EscapeDataString(Util.getApp("icmr_username")) + "&password=" + Uri.EscapeDataString(Util.getApp("icmr_password")), ParameterType.RequestBody);
             IRestResponse response = clientlogin.Execute(request);
             dl.GeneralLog("Login response:" + response.Content.ToString());
             if (response.Content.ToString().Contains("Yes|DEO"))
