@@ -9,8 +9,6 @@ using System.Security.Principal;
 using System.Text;
 using System.Timers;
 using System.Xml.Serialization;
-using System.IO;
-using System.Xml.Serialization;
 public class EmailProcess_JalvaNia
 {
 
@@ -25,9 +23,6 @@ public class EmailProcess_JalvaNia
     DataLog dl = new DataLog();
 
 
-    #endregion
-
-    #region global variable
     #endregion
 
     public void load()
