@@ -81,11 +81,11 @@ namespace BLL.LocalApp
                     request = new RestRequest(Method.POST);
                     request.AddParameter("application/x-www-form-urlencoded", "username=" + Uri.EscapeDataString(drCenter["ICMR_UserID"].ToString()) + "&password=" + Uri.EscapeDataString(drCenter["ICMR_Password"].ToString()), ParameterType.RequestBody);
                     IRestResponse response = clientlogin.Execute(request);
-                    dl.GeneralLog("Login response:" + response.Content.ToString());
+                    dl.GeneralLog("Login response:" + response.Content);
                     // A login counts as successful only when the response contains this marker;
                     // otherwise the centre's records stay isSync=0 and are retried on a later
                     // tick.
-                    if (response.Content.ToString().Contains("Yes|DEO"))
+                    if (response.Content.Contains("Yes|DEO"))
                     {
                         foreach (DataRow dr in dt.Rows)
                         {
@@ -102,17 +102,14 @@ namespace BLL.LocalApp
 
                                 request.AddParameter("page", "add_record");
 
-                                foreach (string s in FieldList.Split(','))
+                                foreach (string col in FieldList.Split(','))
                                 {
-                                    string col = s;
-
                                     if (dr.Table.Columns.Contains(col))
                                         request.AddParameter(col, dr[col].ToString());
                                 }
 
-                                foreach (string s in CheckBoxList.Split(','))
+                                foreach (string col in CheckBoxList.Split(','))
                                 {
-                                    string col = s;
                                     if (dr.Table.Columns.Contains(col))
                                     {
 
@@ -126,7 +123,7 @@ namespace BLL.LocalApp
                                     }
                                 }
                                 var responseUrl = clientlogin.Execute(request);
-                                response_data = responseUrl.Content.ToString();
+                                response_data = responseUrl.Content;
                                 nSync = 1;
                                 // Success is detected only by this text in the response body.
                                 if (!response_data.Contains("Record successfully submitted"))
@@ -162,8 +159,8 @@ namespace BLL.LocalApp
             request = new RestRequest(Method.POST);
             request.AddParameter("application/x-www-form-urlencoded", "username=" + Uri.EscapeDataString(Util.getApp("icmr_username")) + "&password=" + Uri.EscapeDataString(Util.getApp("icmr_password")), ParameterType.RequestBody);
             IRestResponse response = clientlogin.Execute(request);
-            dl.GeneralLog("Login response:" + response.Content.ToString());
-            if (response.Content.ToString().Contains("Yes|DEO"))
+            dl.GeneralLog("Login response:" + response.Content);
+            if (response.Content.Contains("Yes|DEO"))
             {
                 clientlogin.BaseUrl = new Uri("https://cvstatus.icmr.gov.in/add_record.php");
                 request = new RestRequest(Method.POST);
@@ -171,7 +168,7 @@ namespace BLL.LocalApp
                 // starting at the line that sets that ID.
                 request.AddParameter("application/x-www-form-urlencoded", "srf_id=0767100000058&srf_patient_id=&srf_icmr_id=0&srf_repeat_sample=0", ParameterType.RequestBody);
                 response = clientlogin.Execute(request);
-                string aa = response.Content.ToString();
+                string aa = response.Content;
                 if (aa.Contains("0767100000058"))
                 {
                     System.IO.File.WriteAllText(@"D:\icmr.html", aa);
