@@ -122,8 +122,8 @@ namespace BLL.LocalApp
                                         }
                                     }
                                 }
-                                var responseUrl = clientlogin.Execute(request);
-                                response_data = responseUrl.Content;
+                                var submitResponse = clientlogin.Execute(request);
+                                response_data = submitResponse.Content;
                                 nSync = 1;
                                 // Success is detected only by this text in the response body.
                                 if (!response_data.Contains("Record successfully submitted"))
@@ -168,22 +168,22 @@ namespace BLL.LocalApp
                 // starting at the line that sets that ID.
                 request.AddParameter("application/x-www-form-urlencoded", "srf_id=0767100000058&srf_patient_id=&srf_icmr_id=0&srf_repeat_sample=0", ParameterType.RequestBody);
                 response = clientlogin.Execute(request);
-                string aa = response.Content;
-                if (aa.Contains("0767100000058"))
+                string html = response.Content;
+                if (html.Contains("0767100000058"))
                 {
-                    System.IO.File.WriteAllText(@"D:\icmr.html", aa);
-                    string[] g = aa.Split('\r');
+                    System.IO.File.WriteAllText(@"D:\icmr.html", html);
+                    string[] lines = html.Split('\r');
 
 
                     StringBuilder sb = new StringBuilder();
-                    int index = Array.IndexOf(g, g.Where(x => x.Contains("$('#srf_id').val('0767100000058');")).FirstOrDefault());
+                    int index = Array.IndexOf(lines, lines.Where(x => x.Contains("$('#srf_id').val('0767100000058');")).FirstOrDefault());
                     // Stops when the marker line is missing; the loop below assumes at least 11
                     // more lines follow the match.
                     if (index == -1)
                         return;
                     for (int i = index; i <= index + 11; i++)
                     {
-                        sb.Append(g[i]);
+                        sb.Append(lines[i]);
 
                     }
                     dl.GeneralLog("SRF Response:" + sb.ToString());
