@@ -69,12 +69,12 @@ namespace DataServer.LocalApp
 
                 // Row indexes rather than the rows themselves are passed to the workers, and each
                 // worker reads its row from the shared table.
-                List<int> s1 = new List<int>();
+                List<int> rowIndexes = new List<int>();
                 int ChunkSize = Util.GetInt(Util.getApp("ChunkSize"));
                 foreach (DataRow dr in dt.Rows)
-                    s1.Add(dt.Rows.IndexOf(dr));
+                    rowIndexes.Add(dt.Rows.IndexOf(dr));
                 // ChunkSize sets how many reports render at once.
-                Parallel.ForEach(s1, new ParallelOptions { MaxDegreeOfParallelism = ChunkSize }, item =>
+                Parallel.ForEach(rowIndexes, new ParallelOptions { MaxDegreeOfParallelism = ChunkSize }, item =>
                 {
                     var myTask = Task.Factory.StartNew(() =>
                     {
@@ -92,11 +92,11 @@ namespace DataServer.LocalApp
                 dl.GeneralLog(ex.Message);
             }
         }
-        private void ExecuteParallel(int s, DataTable dt)
+        private void ExecuteParallel(int rowIndex, DataTable dt)
         {
             try
             {
-                DataRow dr = dt.Rows[s];
+                DataRow dr = dt.Rows[rowIndex];
                 string pdfpath = Util.getApp("pdfPath");
 
                 string fileCenter = pdfpath + "\\" + dr["Folder"].ToString();
@@ -126,11 +126,11 @@ namespace DataServer.LocalApp
 
                 // isPrint is incremented on success and on failure alike, so the count is
                 // attempts, not successful prints.
-                Util_local.exeQuery("update LabReportPrint_Queue set isPrint=isPrint+1 WHERE id=" + dt.Rows[s]["id"]);
+                Util_local.exeQuery("update LabReportPrint_Queue set isPrint=isPrint+1 WHERE id=" + dt.Rows[rowIndex]["id"]);
             }
             catch (Exception ex)
             {
-                Util_local.exeQuery("update LabReportPrint_Queue set isPrint=isPrint+1 WHERE id=" + dt.Rows[s]["id"]);
+                Util_local.exeQuery("update LabReportPrint_Queue set isPrint=isPrint+1 WHERE id=" + dt.Rows[rowIndex]["id"]);
                 dl.GeneralLog(ex.ToString());
             }
 
